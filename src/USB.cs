@@ -317,18 +317,21 @@ namespace usbsw
                 foreach (string s2 in rkLocalMachine.GetSubKeyNames())
                 {
                     // The parent key is reopened for every device instance because the variable
-                    // was moved to the child key on the last pass.
+                    // was moved to the child key on the last pass; each key is closed once used.
+                    rkLocalMachine.Close();
                     rkLocalMachine = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + s1);
+                    RegistryKey rkParent = rkLocalMachine;
                     rkLocalMachine = rkLocalMachine.OpenSubKey(s2);
+                    rkParent.Close();
 
-                    String fName = rkLocalMachine.GetValue("FriendlyName").ToString();
+                    String fName = rkLocalMachine.GetValue("FriendlyName", "").ToString();
                     start = fName.LastIndexOf('(') + 1;
                     end = fName.LastIndexOf(')');
                     str2 = (string[])rkLocalMachine.GetValue("HardwareID");
  
                     // The port name is taken from the last parentheses of FriendlyName, so a name
                     // ending in "(COM5)" matches "COM5".
-                    if (fName.Substring(start, end - start) == portname)
+                    if (end > start && fName.Substring(start, end - start) == portname)
                     {
                         // The serial is the text after the last underscore of the first HardwareID
                         // entry, compared to Serial.
@@ -337,6 +340,7 @@ namespace usbsw
                            flag = true;                        
                     }
                 }
+                rkLocalMachine.Close();
             }
             catch { }
             return flag;
