@@ -97,7 +97,6 @@ namespace usbsw
         {
             try
             {
-                string value = string.Empty;
                 // WriteLine adds its own NewLine after the added "\n", so every command is sent
                 // with two line ends.
                 serPort.WriteLine(cmd + "\n");
@@ -356,13 +355,12 @@ namespace usbsw
             // to buffers of 128 bytes to serve
             buffer1 = new byte[128];
             buffer2 = new byte[128];
-            byte[] pom = new byte[2]; 
             for (int i = 0; i < 64; i++)
             {
                 // Only the two low bytes of each int are kept, so values outside the short range
                 // are cut. Source needs at least 128 entries: 0-63 go to buffer1, 64-127 to
                 // buffer2.
-                pom = BitConverter.GetBytes(source[i]);
+                byte[] pom = BitConverter.GetBytes(source[i]);
                 buffer1[2 * i] = pom[0];
                 buffer1[2 * i + 1] = pom[1];
 
@@ -375,10 +373,9 @@ namespace usbsw
         public static void GetBytes(short[] source, out byte[] buffer)
         {
             buffer = new byte[2 * source.Length];
-            byte[] pom = new byte[2]; 
             for (int i = 0; i < source.Length; i++)
             {
-                pom = BitConverter.GetBytes(source[i]);
+                byte[] pom = BitConverter.GetBytes(source[i]);
                 buffer[2 * i] = pom[0];
                 buffer[2 * i + 1] = pom[1];
             }
@@ -403,8 +400,7 @@ namespace usbsw
 
         public static byte[] U16ToBytes(UInt16 val)
         {
-            byte[] result = new byte[2];
-            result = BitConverter.GetBytes(val);
+            byte[] result = BitConverter.GetBytes(val);
             // BitConverter follows machine order, which is little-endian on Windows; reversing
             // gives big-endian, so 0x1234 becomes {0x12, 0x34}.
             Array.Reverse(result);
@@ -413,16 +409,14 @@ namespace usbsw
 
         private byte[] U32ToBytes(UInt32 val)
         {
-            byte[] result = new byte[4];
-            result = BitConverter.GetBytes(val);
+            byte[] result = BitConverter.GetBytes(val);
             Array.Reverse(result);
             return result;
         }
 
         private byte[] U64ToBytes(UInt64 val)
         {
-            byte[] result = new byte[8];
-            result = BitConverter.GetBytes(val);
+            byte[] result = BitConverter.GetBytes(val);
             Array.Reverse(result);
             return result;
         }
