@@ -123,19 +123,19 @@ namespace usbsw
                 if (serPort.BytesToRead > 0) serPort.ReadExisting();
                 string value = string.Empty;
                 serPort.WriteLine(cmd  + " " + parm + "\n");
-                int length = 0;
+                int passes = 0;
                 // Waits up to about 5000 passes of 2 ms, roughly 10 s, for at least as many bytes
                 // as parm has, then checks that the reply echoes parm.
                 while (serPort.BytesToRead < parm.Length)
                 {
-                    length ++;
-                    if (length> 5000)
+                    passes ++;
+                    if (passes> 5000)
                         break;
                     Thread.Sleep(2);
                 }
                 value = serPort.ReadExisting();
                 // A timed-out read is reported as failure even if part of a reply arrived.
-                if (length >= 5000)
+                if (passes >= 5000)
                 {
                     success = false;
                     return value;
@@ -282,51 +282,51 @@ namespace usbsw
         public Collection<string> GetActivePorts()
         {
             string[] sPorts;
-            Collection<string> alActivePorts;
+            Collection<string> activePorts;
 
             sPorts = SerialPort.GetPortNames();
             // array skal gennemsoeges for tilgaengelige usb_versions, til list
-            alActivePorts = new Collection<string>();
+            activePorts = new Collection<string>();
             for (int i = 0; i < sPorts.Length; i++)
             {
                 if (CheckPort(sPorts[i]))
                 {
-                    alActivePorts.Add(sPorts[i]); 
+                    activePorts.Add(sPorts[i]); 
                 }
             }
-            return alActivePorts;
+            return activePorts;
         }
 
         public bool CheckPort(string portname)
         {
-            bool flag = false;
+            bool found = false;
             RegistryKey rkLocalMachine;
             int start = 0;
             int end = 0;
 
-            string s1 = "VID_" + VID + "&PID_" + PID;
+            string vidPid = "VID_" + VID + "&PID_" + PID;
             try
             {
                 // Devices are looked up under the Enum\USB key named by VID_xxxx&PID_yyyy; no such
                 // key means no match.
-                rkLocalMachine = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + s1);
+                rkLocalMachine = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + vidPid);
                 if (rkLocalMachine == null) return false; 
 
-                string[] str2;  
-                foreach (string s2 in rkLocalMachine.GetSubKeyNames())
+                string[] hardwareIds;  
+                foreach (string instance in rkLocalMachine.GetSubKeyNames())
                 {
                     // The parent key is reopened for every device instance because the variable
                     // was moved to the child key on the last pass; each key is closed once used.
                     rkLocalMachine.Close();
-                    rkLocalMachine = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + s1);
+                    rkLocalMachine = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\" + vidPid);
                     RegistryKey rkParent = rkLocalMachine;
-                    rkLocalMachine = rkLocalMachine.OpenSubKey(s2);
+                    rkLocalMachine = rkLocalMachine.OpenSubKey(instance);
                     rkParent.Close();
 
                     String fName = rkLocalMachine.GetValue("FriendlyName", "").ToString();
                     start = fName.LastIndexOf('(') + 1;
                     end = fName.LastIndexOf(')');
-                    str2 = (string[])rkLocalMachine.GetValue("HardwareID");
+                    hardwareIds = (string[])rkLocalMachine.GetValue("HardwareID");
  
                     // The port name is taken from the last parentheses of FriendlyName, so a name
                     // ending in "(COM5)" matches "COM5".
@@ -334,15 +334,15 @@ namespace usbsw
                     {
                         // The serial is the text after the last underscore of the first HardwareID
                         // entry, compared to Serial.
-                        string[] pom = str2[0].Split('_');
+                        string[] pom = hardwareIds[0].Split('_');
                         if (pom[pom.Length - 1] == Serial)                       
-                           flag = true;                        
+                           found = true;                        
                     }
                 }
                 rkLocalMachine.Close();
             }
             catch { }
-            return flag;
+            return found;
         }
 
         public ulong Frequency { get; set; }
